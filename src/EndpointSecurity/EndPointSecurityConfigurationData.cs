@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using dradaria.agent.framework;
+using com.branovik.agent.framework;
 using PAdminSDK;
 using log4net;
 using log4net.Config;
@@ -243,9 +243,7 @@ namespace EndpointSecurity
             // spelling.
             configValueList.Add(new KeyValuePair<string, string>("detectDailers", "/Scanner/Malware/DetectDialers"));
             configValueList.Add(new KeyValuePair<string, string>("detectJokes", "/Scanner/Malware/DetectJokes"));
-            // This key shares its target path with "detectJokes" above, so both values write to
-            // the same node and whichever is applied last wins.
-            configValueList.Add(new KeyValuePair<string, string>("detectHackingTools", "/Scanner/Malware/DetectJokes"));
+            configValueList.Add(new KeyValuePair<string, string>("detectHackingTools", "/Scanner/Malware/DetectHackingTools"));
             configValueList.Add(new KeyValuePair<string, string>("firstAction", "/Scanner/Malware/Actions/FirstAction/Action"));
             configValueList.Add(new KeyValuePair<string, string>("secondAction", "/Scanner/Malware/Actions/SecondAction/Action"));
             configValueList.Add(new KeyValuePair<string, string>("deleteSpySoftware", "/Scanner/Malware/DeleteSpySoftware"));

@@ -1,14 +1,12 @@
 using System;
 using System.Linq;
-using dradaria.agent.framework;
+using com.branovik.agent.framework;
 using log4net;
 using System.IO;
 using dradaria.agent.rpmagent.util;
 using dradaria.agent.framework.util;
 using System.Net.NetworkInformation;
-using dradaria.agent.rpmagent.util.proddetect;
 using dradaria.agent.repository;
-using RaiseSupportLib;
 using System.Diagnostics;
 using PandaInterface;
 using System.Runtime.InteropServices;
@@ -82,6 +80,8 @@ namespace EndpointSecurity
             AgentConfigManager.RegisterConfigItem("ProbeList", OnConfigItemChanged);
             AgentConfigManager.RegisterConfigItem(KEY_ENDPOINT_SECURITY_FROZEN, OnConfigItemChanged);
 
+            EndPointSecurityConfiguration.RegisterConfigItems();
+
             // All install and uninstall work runs on this one named thread through DoWork, so two
             // installs or uninstalls never run at the same time.
             ttud = new TriggeredThreadUsingDelegates(ES_MAINTENANCE_THREAD_NAME);
@@ -132,17 +132,17 @@ namespace EndpointSecurity
         #endregion
 
         /// <summary>
-        /// Console entry point that prints the value of GetRAM and a fixed true flag.
+        /// Console entry point that prints the machine's RAM in MB and what CheckRAM returns.
         /// </summary>
         class TestGetRam
         {
             static void Main(string[] args)
             {
 
-                ulong ramSizeInMB = EndpointSecurityMaintenance.Instance.GetRAM();
+                ulong ramSizeInMB = EndpointSecurityMaintenance.Instance.GetRAM() / (1024 * 1024);
                 Console.WriteLine("RAM in MB = {0}", ramSizeInMB);
 
-                bool checkRAMFlag = true;
+                bool checkRAMFlag = EndpointSecurityMaintenance.Instance.CheckRAM();
                 Console.WriteLine("CheckRAM() returns: {0}", checkRAMFlag);
 
                 Console.WriteLine("Done");
