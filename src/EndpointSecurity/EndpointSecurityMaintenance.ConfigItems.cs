@@ -100,7 +100,8 @@ namespace EndpointSecurity
         }
 
         /// <summary>
-        /// Only TrueState reads as true, so a first false moves an unknown state to FalseState.
+        /// Only TrueState reads as true, so a false that arrives while the state is unknown leaves it
+        /// unknown.
         /// </summary>
         static bool GetEnabled()
         {

@@ -1,17 +1,24 @@
+// Stands in for the agent's repository of appliance settings.
 namespace dradaria.agent.repository
 {
-    /// <summary>The appliance settings the server pushes to the agent.</summary>
+    /// <summary>
+    /// The appliance settings the server pushes to the agent.
+    /// </summary>
     public sealed class ApplianceConfig
     {
-        private static readonly ApplianceConfig instance = new ApplianceConfig();
+        private static ApplianceConfig instance = new ApplianceConfig();
 
-        private ApplianceConfig() { }
+        private ApplianceConfig()
+        {
+        }
 
         public static ApplianceConfig Instance { get { return instance; } }
 
         public string SISServerURL { get; set; }
 
-        /// <summary>null = not set.</summary>
+        /// <summary>
+        /// null = not set.
+        /// </summary>
         public string[] ProbeRepositoryEndpoints { get; set; }
     }
 }

@@ -1,12 +1,18 @@
+// Stands in for the agent framework's utility classes.
 using System;
 using System.Collections.Generic;
 using System.IO;
 
 namespace dradaria.agent.framework.util
 {
+    /// <summary>
+    /// Helpers of the agent.
+    /// </summary>
     public static class Utility
     {
-        /// <summary>The agent's temp folder, created when missing.</summary>
+        /// <summary>
+        /// The agent's temp folder, created when missing.
+        /// </summary>
         public static string GetTempFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "AgentTemp");
@@ -16,58 +22,51 @@ namespace dradaria.agent.framework.util
     }
 
     /// <summary>
-    /// Watches <c>path</c> for files matching <c>filter</c> from construction on and raises Created.
-    /// Callers drop the object, so every instance keeps itself referenced for the life of the process.
+    /// Raises Created for new files in path matching filter. Callers drop the object, so every
+    /// instance stays referenced for the life of the process.
     /// </summary>
     public class MyFileWatcherImplementedAsAnObjectAdapter
     {
-        private static readonly object instancesLock = new object();
-        private static readonly List<MyFileWatcherImplementedAsAnObjectAdapter> instances =
-            new List<MyFileWatcherImplementedAsAnObjectAdapter>();
-
-        private readonly FileSystemWatcher watcher;
+        private static List<FileSystemWatcher> watchers = new List<FileSystemWatcher>();
+        private FileSystemWatcher watcher;
 
         public MyFileWatcherImplementedAsAnObjectAdapter(string path, string filter)
         {
             watcher = new FileSystemWatcher(path, filter);
-            watcher.Created += (sender, e) => Created?.Invoke(sender, e);
             watcher.EnableRaisingEvents = true;
-            lock (instancesLock)
+            lock (watchers)
             {
-                instances.Add(this);
+                watchers.Add(watcher);
             }
         }
 
-        public event FileSystemEventHandler Created;
+        public event FileSystemEventHandler Created
+        {
+            add { watcher.Created += value; }
+            remove { watcher.Created -= value; }
+        }
     }
 }
 
 namespace dradaria.agent.rpmagent.util
 {
-    /// <summary>Same shape as the Win32 MEMORYSTATUSEX; only ullTotalPhys is filled in here.</summary>
+    /// <summary>
+    /// The Win32 MEMORYSTATUSEX; only ullTotalPhys is used.
+    /// </summary>
     public class MEMORYSTATUSEX
     {
-        public uint dwLength;
-        public uint dwMemoryLoad;
         public ulong ullTotalPhys;
-        public ulong ullAvailPhys;
-        public ulong ullTotalPageFile;
-        public ulong ullAvailPageFile;
-        public ulong ullTotalVirtual;
-        public ulong ullAvailVirtual;
-        public ulong ullAvailExtendedVirtual;
     }
 
     /// <summary>
-    /// Stand-in for the GlobalMemoryStatusEx P/Invoke: no kernel32 here, so the total physical
-    /// memory is the one the runtime reports.
+    /// Stands in for the GlobalMemoryStatusEx P/Invoke: the total physical memory is the one the
+    /// runtime reports.
     /// </summary>
     public class PinvokeGlobalMemStatEx
     {
         public MEMORYSTATUSEX GetMemDetails()
         {
             MEMORYSTATUSEX status = new MEMORYSTATUSEX();
-            status.dwLength = 64;
             status.ullTotalPhys = (ulong)GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
             return status;
         }
