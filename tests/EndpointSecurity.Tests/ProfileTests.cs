@@ -50,9 +50,9 @@ namespace EndpointSecurity.Tests
             Assert.Equal("Configuration file for File Protection: Interface not available", error.ErrorMessage);
 
             MakeFile("Bin/uninstall", "");
-            ConfigurationApplyManager.Instance.Apply("WORKSTATION", "AVTC.JOB_OSSHIELD.xml.bak", "<a/>", EndpointSecurityErrorTypes.ProfileApplication);
+            ConfigurationApplyManager.Instance.Apply("WORKSTATION", "avtc.job_ods.xml", "<a/>", EndpointSecurityErrorTypes.ProfileApplication);
             ConfigurationApplyManager.Instance.Shutdown();
-            Assert.False(Exists("Config/AVTC.JOB_OSSHIELD.xml.bak"));
+            Assert.False(Exists("Config/avtc.job_ods.xml"));
         }
 
         /// <summary>
