@@ -52,10 +52,7 @@ namespace EndpointSecurity
                 item.Path = pair.Value;
                 lock (itemsLock)
                 {
-                    if (!items.ContainsKey(pair.Key))
-                    {
-                        keys.Add(pair.Key);
-                    }
+                    keys.Add(pair.Key);
                     items[pair.Key] = item;
                 }
                 AgentConfigManager.RegisterConfigItem(pair.Key, OnConfigItemChanged);
@@ -111,9 +108,10 @@ namespace EndpointSecurity
                 foreach (string key in keys)
                 {
                     ConfigItem item = items[key];
-                    if (item.Value != null && !applied.Contains(item.Directory + "/" + item.FileName))
+                    string file = item.Directory + "/" + item.FileName;
+                    if (item.Value != null && !applied.Contains(file))
                     {
-                        applied.Add(item.Directory + "/" + item.FileName);
+                        applied.Add(file);
                         ApplyFile(item.Directory, item.FileName);
                     }
                 }
