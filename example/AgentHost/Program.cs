@@ -1,6 +1,7 @@
 // The host's part, and no more: loads the plug-in as the agent does. It delivers the config
-// items given as key=value arguments, starts the maintenance service, waits a few seconds for an
-// installation outcome, stops the service and prints the outcome.
+// items given as key=value arguments, all but the server's licence freeze, starts the
+// maintenance service, waits a few seconds for an installation outcome, stops the service and
+// prints the outcome.
 using System;
 using System.Threading;
 using com.branovik.agent.framework;
@@ -21,7 +22,12 @@ namespace AgentHost
             foreach (string arg in args)
             {
                 int separator = arg.IndexOf('=');
-                AgentConfigManager.SetConfigItem(arg.Substring(0, separator), arg.Substring(separator + 1));
+                string key = arg.Substring(0, separator);
+                // The licence freeze is the server's alone: the host does not deliver it.
+                if (key != "EndpointSecurityFrozen")
+                {
+                    AgentConfigManager.SetConfigItem(key, arg.Substring(separator + 1));
+                }
             }
 
             DateTime start = DateTime.Now;

@@ -144,10 +144,12 @@ namespace EndpointSecurity
             }
         }
 
+        /// <summary>
+        /// When the freeze began; only Frozen's setter stamps or clears it.
+        /// </summary>
         public DateTime? FrozenDateTime
         {
             get { return frozenDateTime; }
-            set { frozenDateTime = value; Save(); }
         }
 
         public int AV1Timestamp

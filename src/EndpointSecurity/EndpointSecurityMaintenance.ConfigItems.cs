@@ -26,7 +26,8 @@ namespace EndpointSecurity
                     DealWithBooleanConfigItem(key, value, GetCleanUp, SetCleanUp);
                     break;
                 case KEY_ENDPOINT_SECURITY_ENABLED:
-                    DealWithBooleanConfigItem(key, value, GetEnabled, SetEnabled);
+                    bool enabled;
+                    DealWithBooleanConfigItem(key, value, Boolean.TryParse(value, out enabled) && !enabled ? new GetBoolConfigItemHandler(GetNotDisabled) : GetEnabled, SetEnabled);
                     break;
                 case KEY_ENDPOINT_SECURITY_EXCHANGE_ENABLED:
                     DealWithBooleanConfigItem(key, value, GetExchangeEnabled, SetExchangeEnabled);
@@ -100,12 +101,21 @@ namespace EndpointSecurity
         }
 
         /// <summary>
-        /// Only TrueState reads as true, so a false that arrives while the state is unknown leaves it
-        /// unknown.
+        /// Only TrueState reads as true, so a true that arrives on an unknown state is a change. A
+        /// false is compared with GetNotDisabled instead, so either valid value lands on an unknown
+        /// state.
         /// </summary>
         static bool GetEnabled()
         {
             return AV1Config.Instance.Enabled == TriState.TrueState;
+        }
+
+        /// <summary>
+        /// Only FalseState reads as false, so a false that arrives on an unknown state is a change.
+        /// </summary>
+        static bool GetNotDisabled()
+        {
+            return AV1Config.Instance.Enabled != TriState.FalseState;
         }
 
         static void SetEnabled(bool value)

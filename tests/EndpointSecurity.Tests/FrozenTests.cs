@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using com.branovik.agent.framework;
 using EndpointSecurity;
 using Xunit;
@@ -33,7 +34,8 @@ namespace EndpointSecurity.Tests
             MakeFile("Products/AV1", "1");
             MakeFile("Products/AV1.uninstall", "");
             Config.EndpointSecurityInstallationStatus = EndpointSecurityInstallationStatus.Installed;
-            Config.FrozenDateTime = DateTime.Now.AddDays(-91);
+            typeof(AV1Config).GetField("frozenDateTime", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Config, DateTime.Now.AddDays(-91));
+            Config.Save();
 
             RunService();
 

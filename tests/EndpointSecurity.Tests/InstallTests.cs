@@ -15,12 +15,13 @@ namespace EndpointSecurity.Tests
     {
         /// <summary>
         /// Start runs the work at once: with the install items delivered, the SDK, third-party AV
-        /// removal and the product give Installed.
+        /// removal and the product give Installed; the Exchange product only when it is enabled.
         /// </summary>
         [Fact]
         public void InstallsWhenEnabled()
         {
             MakeFile("ThirdPartyAV/OtherAV", "");
+            MakeFile("Exchange", "2003");
             DateTime start = DateTime.Now;
             Deliver("AV1Timestamp=7", "EndpointSecurityEnabled=true");
 
@@ -31,6 +32,7 @@ namespace EndpointSecurity.Tests
             Assert.True(Exists("Bin"));
             Assert.Equal("7", File.ReadAllText(Path.Combine(Root, "Products/AV1")));
             Assert.False(Exists("ThirdPartyAV/OtherAV"));
+            Assert.False(Exists("Products/EIS65"));
             Assert.Null(EndpointSecurityData.Instance.InstallationFailureTime);
         }
 
@@ -120,7 +122,8 @@ namespace EndpointSecurity.Tests
         }
 
         /// <summary>
-        /// Disabling removes the Exchange product, the product and, with CleanUp, the SDK.
+        /// On a fresh agent the product is detected as installed. The server's first false
+        /// removes the Exchange product and the product, and keeps the SDK; CleanUp removes that too.
         /// </summary>
         [Fact]
         public void UninstallsWhenDisabled()
@@ -131,14 +134,20 @@ namespace EndpointSecurity.Tests
             MakeFile("Products/IMS65.uninstall", "");
             MakeFile("Products/AV1", "1");
             MakeFile("Products/AV1.uninstall", "");
-            Config.Enabled = TriState.TrueState;
-            Deliver("EndpointSecurityCleanUp=true", "EndpointSecurityEnabled=false");
 
+            RunService();
+            Assert.Equal(EndpointSecurityInstallationStatus.Installed, Config.EndpointSecurityInstallationStatus);
+
+            Deliver("EndpointSecurityEnabled=false");
             RunService();
 
             Assert.Equal(EndpointSecurityInstallationStatus.NotInstalled, Config.EndpointSecurityInstallationStatus);
             Assert.False(Exists("Products/IMS65"));
             Assert.False(Exists("Products/AV1"));
+            Assert.True(Exists("Bin"));
+
+            Deliver("EndpointSecurityCleanUp=true");
+            RunService();
             Assert.False(Exists("Bin"));
         }
 
@@ -150,7 +159,6 @@ namespace EndpointSecurity.Tests
         {
             MakeFile("Bin/uninstall", "");
             MakeFile("Products/AV1", "1");
-            Config.Enabled = TriState.TrueState;
             Deliver("EndpointSecurityEnabled=false");
 
             RunService();

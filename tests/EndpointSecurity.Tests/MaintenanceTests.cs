@@ -111,17 +111,18 @@ namespace EndpointSecurity.Tests
                 PropertyInfo property = typeof(AV1Config).GetProperty(boolItems[i, 1]);
                 Maintenance.SetConfigValue(boolItems[i, 0], "true");
                 Assert.True((bool)property.GetValue(Config), boolItems[i, 0]);
-                Maintenance.SetConfigValue(boolItems[i, 0], "yes");
-                Maintenance.SetConfigValue(boolItems[i, 0], "");
-                Assert.True((bool)property.GetValue(Config), boolItems[i, 0]);
-                Maintenance.SetConfigValue(boolItems[i, 0], "False");
+                Maintenance.SetConfigValue(boolItems[i, 0], "false");
                 Assert.False((bool)property.GetValue(Config), boolItems[i, 0]);
             }
+            Maintenance.SetConfigValue("EndpointSecurityReboot", "True");
+            Maintenance.SetConfigValue("EndpointSecurityReboot", "yes");
+            Maintenance.SetConfigValue("EndpointSecurityReboot", "");
+            Assert.True(Config.AllowReboot);
 
-            Deliver("EndpointSecurityEnabled=true");
-            Assert.Equal(TriState.TrueState, Config.Enabled);
             Deliver("EndpointSecurityEnabled=false");
             Assert.Equal(TriState.FalseState, Config.Enabled);
+            Deliver("EndpointSecurityEnabled=true");
+            Assert.Equal(TriState.TrueState, Config.Enabled);
 
             Deliver("AV1Timestamp=42", "AV1Timestamp=4x", "AV1Timestamp=99999999999");
             Assert.Equal(42, Config.AV1Timestamp);

@@ -36,6 +36,8 @@ namespace EndpointSecurity.Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("PADMINSDK_ROOT", Root);
 
+            // Made first, as the agent does: the service registers the config items.
+            EndpointSecurityMaintenance maintenance = Maintenance;
             AV1Config config = AV1Config.Instance;
             config.EndpointSecurityInstallationStatus = EndpointSecurityInstallationStatus.Unknown;
             config.Enabled = TriState.UnknownState;

@@ -13,13 +13,18 @@ namespace EndpointSecurity.Tests
     public class ProfileTests : PluginTest
     {
         /// <summary>
-        /// Once installed, a profile value that arrives is written into its job file, a double
-        /// source list as one element per item, and applied.
+        /// Before the install a profile value is only kept. Once installed, a profile value that
+        /// arrives is written into its job file, a double source list as one element per item, and
+        /// applied.
         /// </summary>
         [Fact]
         public void ProfileItemIsAppliedWhenInstalled()
         {
             MakeFile("Bin/uninstall", "");
+            Deliver("profile.workstationAntivirus.enableAntivirusProtection=1");
+            ConfigurationApplyManager.Instance.Shutdown();
+            Assert.False(Exists("Config"));
+
             Config.EndpointSecurityInstallationStatus = EndpointSecurityInstallationStatus.Installed;
             Maintenance.NewConfigurationUpdateAvailable = false;
 
