@@ -163,6 +163,7 @@ namespace EndpointSecurity
         bool newReportAvailable;
         bool newConfigurationUpdateAvailable;
         TimerReplacement maintenanceTimer;
+        MyFileWatcherImplementedAsAnObjectAdapter reportsWatcher;
 
         /// <summary>
         /// The date time that all concerned interested parties (UI and server communication) can use to determine
@@ -415,7 +416,7 @@ namespace EndpointSecurity
         }
 
         /// <summary>
-        /// Stops the worker thread before shutting down ConfigurationApplyManager.
+        /// Stops the maintenance timer and the worker thread before shutting down ConfigurationApplyManager.
         /// </summary>
         public void Stop()
         {
@@ -425,6 +426,7 @@ namespace EndpointSecurity
             }
             try
             {
+                maintenanceTimer.Enabled = false;
                 ttud.Stop();
 
                 ConfigurationApplyManager.Instance.Shutdown();
@@ -499,7 +501,7 @@ namespace EndpointSecurity
                 //even if installationd didn't get trigger yet, since after registry is being
                 //changed, service would get restart we need to lauch monitors anyway
                 QuarantineDataCollector.Instance.LaunchQuarantineDirectoryWatcher();
-                // Each call attaches a new watcher to the reports folder.
+                // Each call replaces the watcher of the reports folder.
                 SetupESEventsReportsMonitoring();
                 if (logger.IsInfoEnabled)
                 {
@@ -887,6 +889,12 @@ namespace EndpointSecurity
                     MyFileWatcherImplementedAsAnObjectAdapter eventWatcher =
                 new MyFileWatcherImplementedAsAnObjectAdapter(reportDir, "*}_body");
                     eventWatcher.Created += new FileSystemEventHandler(eventReportsWatcher_Created);
+                    // The watcher of an earlier call is released once the new one is watching.
+                    if (reportsWatcher != null)
+                    {
+                        reportsWatcher.Dispose();
+                    }
+                    reportsWatcher = eventWatcher;
                 }
                 else if(logger.IsWarnEnabled)
                 {

@@ -140,7 +140,7 @@ namespace EndpointSecurity
                 Console.WriteLine("ErrorInfoWithContext.ErrorMessage={0}", errorInfo.ErrorMessage);
                 // TimeOccurred's default formatting omits milliseconds, so they are printed
                 // separately after a dot, e.g. 10:15:02.347.
-                Console.WriteLine("ErrorInfoWithContext.TimeOccurred={0}.{1}", errorInfo.TimeOccurred, errorInfo.TimeOccurred.Millisecond);
+                Console.WriteLine("ErrorInfoWithContext.TimeOccurred={0}.{1:000}", errorInfo.TimeOccurred, errorInfo.TimeOccurred.Millisecond);
             }
         }
 

@@ -22,8 +22,8 @@ namespace dradaria.agent.framework.util
     }
 
     /// <summary>
-    /// Raises Created for new files in path matching filter. Callers drop the object, so every
-    /// instance stays referenced for the life of the process.
+    /// Raises Created for new files in path matching filter. Callers may drop the object, so every
+    /// instance stays referenced until it is disposed.
     /// </summary>
     public class MyFileWatcherImplementedAsAnObjectAdapter
     {
@@ -44,6 +44,18 @@ namespace dradaria.agent.framework.util
         {
             add { watcher.Created += value; }
             remove { watcher.Created -= value; }
+        }
+
+        /// <summary>
+        /// Stops watching and releases the watcher.
+        /// </summary>
+        public void Dispose()
+        {
+            lock (watchers)
+            {
+                watchers.Remove(watcher);
+            }
+            watcher.Dispose();
         }
     }
 }

@@ -3,6 +3,10 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using EndpointSecurity;
+using log4net;
+using log4net.Appender;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using Xunit;
 
 namespace EndpointSecurity.Tests
@@ -14,7 +18,8 @@ namespace EndpointSecurity.Tests
     {
         /// <summary>
         /// Test watches the reports folder next to the SDK's install folder, and a new report
-        /// there raises NewReportAvailable.
+        /// there raises NewReportAvailable. Setting the monitoring up again, as each hourly run
+        /// does, still reports a new report once.
         /// </summary>
         [Fact]
         public void TestHarnessReportsNewReports()
@@ -22,16 +27,38 @@ namespace EndpointSecurity.Tests
             MakeFile("Bin/uninstall", "");
             Directory.CreateDirectory(Path.Combine(Root, "PavReport"));
             Maintenance.NewReportAvailable = false;
+            MemoryAppender appender = new MemoryAppender();
+            Hierarchy hierarchy = (Hierarchy)LogManager.GetRepository(typeof(EndpointSecurityMaintenance).Assembly);
+            hierarchy.Root.AddAppender(appender);
+            hierarchy.Configured = true;
 
-            RunHarness("Test");
-            MakeFile("PavReport/{" + Guid.NewGuid().ToString("N") + "}_body", "report");
-
-            for (int i = 0; i < 50 && !Maintenance.NewReportAvailable; i++)
+            try
             {
-                Thread.Sleep(100);
+                RunHarness("Test");
+                Maintenance.SetupESEventsReportsMonitoring();
+                MakeFile("PavReport/{" + Guid.NewGuid().ToString("N") + "}_body", "report");
+
+                for (int i = 0; i < 50 && !Maintenance.NewReportAvailable; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Thread.Sleep(500);
+            }
+            finally
+            {
+                hierarchy.Root.RemoveAppender(appender);
             }
             Assert.True(Maintenance.NewReportAvailable);
             Assert.Equal(Path.Combine(Root, "PavReport"), File.ReadAllText(Path.Combine(Root, "reportsdir")));
+            int reported = 0;
+            foreach (LoggingEvent logged in appender.GetEvents())
+            {
+                if (logged.RenderedMessage.StartsWith("New report found"))
+                {
+                    reported++;
+                }
+            }
+            Assert.Equal(1, reported);
         }
 
         /// <summary>
