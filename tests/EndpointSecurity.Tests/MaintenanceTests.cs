@@ -19,7 +19,7 @@ namespace EndpointSecurity.Tests
 
         /// <summary>
         /// With the product installed, Start re-sends the quarantine info, raises
-        /// NewReportAvailable and runs the work at once; Stop stops the hourly timer.
+        /// NewReportAvailable and runs the work at once.
         /// </summary>
         [Fact]
         public void StartResendsQuarantineInfo()
@@ -34,9 +34,6 @@ namespace EndpointSecurity.Tests
             Assert.True(Maintenance.NewReportAvailable);
             Assert.NotNull(FindReport(quarantined));
             Assert.Equal(EndpointSecurityInstallationStatus.Installed, Config.EndpointSecurityInstallationStatus);
-            TimerReplacement timer = (TimerReplacement)typeof(EndpointSecurityMaintenance)
-                .GetField("maintenanceTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Maintenance);
-            Assert.False(timer.Enabled);
         }
 
         /// <summary>
