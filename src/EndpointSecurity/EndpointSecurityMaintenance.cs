@@ -995,13 +995,13 @@ namespace EndpointSecurity
 
                     // False when no frozen time is stored, so Frozen alone never triggers an
                     // uninstall.
-                    bool fIsNinetyDaysPasinceSinceFrozen =
+                    bool fIsNinetyDaysPassedSinceFrozen =
                         AV1Config.Instance.FrozenDateTime.HasValue &&
                         ((DateTime.Now - AV1Config.Instance.FrozenDateTime.Value) > NINETY_DAYS);
                     // Uninstall when disabled, or when frozen for more than 90 days. Install only
                     // when enabled and not frozen. A product frozen for 90 days or less, or an
                     // Enabled value that is neither true nor false, leads to no action.
-                    if ((AV1Config.Instance.Enabled == TriState.FalseState) || (AV1Config.Instance.Frozen && fIsNinetyDaysPasinceSinceFrozen))
+                    if ((AV1Config.Instance.Enabled == TriState.FalseState) || (AV1Config.Instance.Frozen && fIsNinetyDaysPassedSinceFrozen))
                     {
                         switch (AV1Config.Instance.EndpointSecurityInstallationStatus)
                         {
