@@ -84,13 +84,13 @@ namespace EndpointSecurity
 
             // All install and uninstall work runs on this one named thread through DoWork, so two
             // installs or uninstalls never run at the same time.
-            ttud = new TriggeredThreadUsingDelegates(ES_MAINTENANCE_THREAD_NAME);
-            ttud.Logger = logger;
+            maintenanceThread = new TriggeredThreadUsingDelegates(ES_MAINTENANCE_THREAD_NAME);
+            maintenanceThread.Logger = logger;
             // Only one pending request is held in the queue, so ExecuteNow calls made while work
             // is already queued do not pile up as separate runs.
-            ttud.MaxQueueSize = 1;
+            maintenanceThread.MaxQueueSize = 1;
 
-            ttud.ExecuteTask += DoWork;
+            maintenanceThread.ExecuteTask += DoWork;
 
             // The maintenance tick fires every hour. InstallEndpointSecurity restarts this
             // interval after a failed install.
@@ -154,7 +154,7 @@ namespace EndpointSecurity
         #region members
 
         #region ESInstallation
-        TriggeredThreadUsingDelegates ttud;
+        TriggeredThreadUsingDelegates maintenanceThread;
         AgentLog logger;
         
         IEndpointSecurityClient endpointSecurityClient;
@@ -392,7 +392,7 @@ namespace EndpointSecurity
                 // any work reads them.
                 config.Save();
 
-                ttud.Start();
+                maintenanceThread.Start();
 
                 // if a service stops upon rebooting or any unexpected failures, upon reboot
                 // check to see if AV is installed already we need to take care of the following:-
@@ -427,7 +427,7 @@ namespace EndpointSecurity
             try
             {
                 maintenanceTimer.Enabled = false;
-                ttud.Stop();
+                maintenanceThread.Stop();
 
                 ConfigurationApplyManager.Instance.Shutdown();
             }
@@ -655,7 +655,7 @@ namespace EndpointSecurity
             /// since we know we are running on the maintenance thread, when we call ExecuteNow() we know it is valide to
             /// create/modify variables in the data struct
             
-            ttud.Enqueue(null);
+            maintenanceThread.Enqueue(null);
             
             if (logger.IsDebugEnabled)
             {
@@ -1166,7 +1166,7 @@ namespace EndpointSecurity
 
                     //!important to start checking to see if there is any new SIS and AV1 installation from server
                     //when installation fails, we do want to check every hour
-                    //restore every hour checking for ES maintenance ttud for checking new installation availablity
+                    //restore every hour checking for the ES maintenance thread for checking new installation availablity
                     //we are not that particular about a 10 minutes checking time because
                     // 1) we want the agent not to be too busy
                     // 2) typical installation failing is mostly due to network condition

@@ -181,7 +181,7 @@ namespace EndpointSecurity.Tests
         {
             Config.EndpointSecurityInstallationStatus = EndpointSecurityInstallationStatus.Unknown;
             TriggeredThreadUsingDelegates worker = (TriggeredThreadUsingDelegates)typeof(EndpointSecurityMaintenance)
-                .GetField("ttud", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Maintenance);
+                .GetField("maintenanceThread", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Maintenance);
             worker.Start();
             worker.Stop();
             return Config.EndpointSecurityInstallationStatus != EndpointSecurityInstallationStatus.Unknown;
