@@ -738,10 +738,9 @@ namespace EndpointSecurity
             SetStringConfigItemHandler setHandler,
             bool hideValueInLogging)
         {
-            string trimmedValue = value;
-            if (getHandler() != trimmedValue)
+            if (getHandler() != value)
             {
-                setHandler(trimmedValue);
+                setHandler(value);
                 if (hideValueInLogging)
                 {
                     if (logger.IsInfoEnabled)
@@ -841,9 +840,7 @@ namespace EndpointSecurity
                     // below and the default path is returned.
                     DirectoryInfo di = new DirectoryInfo(installDir);
 
-                    String result =  Path.Combine(di.Parent.FullName, "PavReport");
-
-                    return result;
+                    return Path.Combine(di.Parent.FullName, "PavReport");
                 }
                 catch (Exception e)
                 {
@@ -1095,10 +1092,9 @@ namespace EndpointSecurity
                 //second case, use the default or standard which is to retry in 3 days
                 InstallationStates installStates = InstallationStates.UninstallAV;
 
-                bool fSuccess = false;
                 // The client reports the step it reached in installStates. A failure at the
                 // Uninstall3PAV step selects the 6-hour retry mode.
-                fSuccess = endpointSecurityClient.InstallEndpointSecurity(start, out installStates);
+                bool fSuccess = endpointSecurityClient.InstallEndpointSecurity(start, out installStates);
 
                 if (logger != null && logger.IsDebugEnabled)
                 {

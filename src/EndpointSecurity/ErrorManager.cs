@@ -193,7 +193,7 @@ namespace EndpointSecurity
                     }
 
                     KeyValuePair<EndpointSecurityErrorTypes, ErrorInfoWithContext> errInfo = errorsToConsider[0];
-                    return new EndpointSecurityErrorInfo(errInfo.Key, errorsToConsider[0].Value);
+                    return new EndpointSecurityErrorInfo(errInfo.Key, errInfo.Value);
                 }
             }
         }
